@@ -32,7 +32,6 @@ namespace BuzonWelleria.Tests
                 Assert.Contains("\ntipo: decisión\ntema: ¿Migración del índice? Sí, ya\nreferencia: CG-7\n---\n\n# ¿Migración del índice? Sí, ya\n\nHola ChatGPT.\n", texto);
                 Assert.Equal(DateTime.Now.ToString("dd-MMM", CultureInfo.InvariantCulture) + ": [buzon] " + id + " ¿Migración del índice? Sí, ya\n", VaultDePrueba.Git(v.Origin, "log -1 --format=%s"));
 
-
                 // Con tipo propio y sin referencia: no hay línea "referencia:".
                 Assert.True(app.Publish("nota", "Sin referencia", "", "Texto.", out detalle), detalle);
                 Assert.Contains("Sync OK. entrada=0 salida=2 fetch=True", v.EsperarLog("Sync OK.", 3));

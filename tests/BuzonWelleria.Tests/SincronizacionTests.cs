@@ -24,7 +24,8 @@ namespace BuzonWelleria.Tests
 
                 // La voz: un guion que anota lo que diría.
                 string voz = Path.Combine(v.Raiz, "voz.sh");
-                File.WriteAllText(voz, "printf '%s\\n' \"$@\" > \"" + Path.Combine(v.Raiz, "voz.txt") + "\"\n");
+                string dicho = Path.Combine(v.Raiz, "voz.txt");
+                File.WriteAllText(voz, "printf '%s\\n' \"$@\" > \"" + dicho + "\"\n");
                 string iniVoz = "Python=/bin/sh\nVoiceScript=" + voz + "\n";
 
                 v.Arrancar(iniVoz);
@@ -38,7 +39,7 @@ namespace BuzonWelleria.Tests
                 Assert.Contains("CG-1", estado);
                 Assert.Contains("CG-2", estado);
                 Assert.Equal(7, estado.Length);
-                Assert.False(File.Exists(Path.Combine(v.Raiz, "voz.txt")));
+                Assert.False(File.Exists(dicho));
 
                 v.Escribir(Entrada + "2026-12-11/c.md", "---\ntipo: decisión\ntema: Migrar el índice\n---\n");
                 v.Subir();
@@ -47,8 +48,8 @@ namespace BuzonWelleria.Tests
                 Assert.Contains("Nuevos mensajes: " + Entrada + "2026-12-11/c.md", log);
                 Assert.Contains("Sync OK. entrada=5 salida=2 fetch=True", log);
                 Assert.Contains("file:" + Entrada + "2026-12-11/c.md", File.ReadAllLines(v.Estado));
-                v.EsperarArchivo(Path.Combine(v.Raiz, "voz.txt"));
-                Assert.Contains("Buzón OpenCode: Migrar el índice · decisión", File.ReadAllText(Path.Combine(v.Raiz, "voz.txt")));
+                v.EsperarArchivo(dicho);
+                Assert.Contains("Buzón OpenCode: Migrar el índice · decisión", File.ReadAllText(dicho));
             }
         }
 
