@@ -68,5 +68,22 @@ namespace BuzonWelleria.Tests
                 Assert.Contains("Sync OK. entrada=3 salida=0 fetch=False", v.EsperarLog("Sync OK.", 1));
             }
         }
+
+        [Fact]
+        public void ConElOriginColgadoLaSincronizacionTerminaSinRedAlAgotarseElTiempo()
+        {
+            using (VaultDePrueba v = new VaultDePrueba())
+            {
+                v.Escribir(Entrada + "a.md", "# Uno\n");
+                v.Subir();
+                v.Clonar();
+                // Una red muerta: la conexión con origin no responde en más tiempo que el límite del fetch (90 s).
+                VaultDePrueba.Git(v.Repo, "remote set-url origin ssh://localhost/origin.git");
+                VaultDePrueba.Git(v.Repo, "config core.sshCommand \"sleep 150; :\"");
+
+                v.Arrancar("");
+                Assert.Contains("Sync OK. entrada=1 salida=0 fetch=False", v.EsperarLog("Sync OK.", 1));
+            }
+        }
     }
 }

@@ -98,7 +98,7 @@ namespace BuzonWelleria.Tests
         /// <summary>Espera a que el log tenga 'veces' líneas con 'texto' y lo devuelve.</summary>
         public string EsperarLog(string texto, int veces)
         {
-            for (int i = 0; i < 600; i++)
+            for (int i = 0; i < 1200; i++)
             {
                 string log = File.Exists(Log) ? File.ReadAllText(Log) : "";
                 if (log.Split('\n').Count(delegate(string l) { return l.Contains(texto); }) >= veces) return log;
