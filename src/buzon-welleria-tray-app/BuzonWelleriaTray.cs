@@ -170,31 +170,31 @@ namespace BuzonWelleria
             {
                 string nowStr = DateTime.Now.ToString("HH:mm");
 
-                GitResult fr = RunGit("fetch --quiet origin main", 90000);
-                lastFetchOk = (fr.Code == 0 && !fr.TimedOut);
+                GitResult fetch = RunGit("fetch --quiet origin main", 90000);
+                lastFetchOk = (fetch.Code == 0 && !fetch.TimedOut);
 
                 // --- Bandeja de entrada (nuevo buzón): un archivo .md por mensaje ---
-                List<Entry> newFiles = ListRemoteMessages(cfg.InboxDirRel);
+                List<Entry> inboxFiles = ListRemoteMessages(cfg.InboxDirRel);
                 // Legado: para-opencode.md
-                List<Entry> info = ParseEntries(GitShowOrLocal(cfg.OpenRel, cfg.OpenLocal));
+                List<Entry> inboxLegacy = ParseEntries(GitShowOrLocal(cfg.OpenRel, cfg.OpenLocal));
 
-                // --- Bandeja de salida de contadores ---
-                int countNewFiles = CountRemoteFiles(cfg.OutboxDirRel);
-                int countLegacy = ParseEntries(GitShowOrLocal(cfg.ChatRel, cfg.ChatLocal)).Count;
+                // --- Bandeja de salida: solo contadores ---
+                int countOutboxFiles = CountRemoteFiles(cfg.OutboxDirRel);
+                int countOutboxLegacy = ParseEntries(GitShowOrLocal(cfg.ChatRel, cfg.ChatLocal)).Count;
 
                 List<Entry> justArrived = new List<Entry>();
 
                 if (!state.Seeded)
                 {
                     // Primer arranque: marcar todo como ya visto, sin avisar.
-                    foreach (Entry e in newFiles) state.Seen.Add("file:" + e.Id);
-                    foreach (Entry e in info) state.Seen.Add(e.Id);
+                    foreach (Entry e in inboxFiles) state.Seen.Add("file:" + e.Id);
+                    foreach (Entry e in inboxLegacy) state.Seen.Add(e.Id);
                     state.Seeded = true;
-                    if (manual) Notify("Buzón Welleria", "Buzón OpenCode inicializado con " + newFiles.Count + " correo(s) y " + info.Count + " entrada(s) antiguas.");
+                    if (manual) Notify("Buzón Welleria", "Buzón OpenCode inicializado con " + inboxFiles.Count + " correo(s) y " + inboxLegacy.Count + " entrada(s) antiguas.");
                 }
                 else
                 {
-                    foreach (Entry e in newFiles)
+                    foreach (Entry e in inboxFiles)
                     {
                         if (!state.Seen.Contains("file:" + e.Id))
                         {
@@ -202,7 +202,7 @@ namespace BuzonWelleria
                             justArrived.Add(e);
                         }
                     }
-                    foreach (Entry e in info)
+                    foreach (Entry e in inboxLegacy)
                     {
                         if (!state.Seen.Contains(e.Id))
                         {
@@ -237,8 +237,8 @@ namespace BuzonWelleria
                 state.LastFetchOk = lastFetchOk;
                 state.Save(statePath);
 
-                countOpen = newFiles.Count + info.Count;
-                countChat = countNewFiles + countLegacy;
+                countOpen = inboxFiles.Count + inboxLegacy.Count;
+                countChat = countOutboxFiles + countOutboxLegacy;
                 lastSyncText = nowStr;
                 if (!lastFetchOk) lastSyncText = nowStr + " (offline)";
                 UpdateTooltip();
