@@ -579,22 +579,22 @@ namespace BuzonWelleria
                 }
 
                 // 2. Calcular fecha y slug, evitando colisiones de fichero.
-                string dt = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+                string stamp = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
                 string iso = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
-                string id = "OC-" + dt + "-001";
+                string id = "OC-" + stamp + "-001";
 
                 string dayStr = DateTime.Now.ToString("yyyy-MM-dd");
                 string slug = Slugify(tema);
 
-                string relPath = cfg.OutboxDirRel + "/" + dayStr + "/" + dt + "_" + slug + ".md";
+                string relPath = cfg.OutboxDirRel + "/" + dayStr + "/" + stamp + "_" + slug + ".md";
                 string absPath = Path.Combine(cfg.Repo, relPath.Replace('/', Path.DirectorySeparatorChar));
 
                 int intento = 1;
                 while (File.Exists(absPath))
                 {
                     intento++;
-                    id = "OC-" + dt + "-" + intento.ToString("000");
-                    relPath = cfg.OutboxDirRel + "/" + dayStr + "/" + dt + "-" + intento.ToString("000") + "_" + slug + ".md";
+                    id = "OC-" + stamp + "-" + intento.ToString("000");
+                    relPath = cfg.OutboxDirRel + "/" + dayStr + "/" + stamp + "-" + intento.ToString("000") + "_" + slug + ".md";
                     absPath = Path.Combine(cfg.Repo, relPath.Replace('/', Path.DirectorySeparatorChar));
                 }
 
@@ -644,8 +644,6 @@ namespace BuzonWelleria
         private static string BuildUniqueId(string existing, string stamp)
         {
             string baseId = "OC-" + stamp;
-            int n = 1;
-            string id = baseId + "-" + n.ToString("000");
             System.Text.RegularExpressions.Regex rx = new System.Text.RegularExpressions.Regex("OC-" + System.Text.RegularExpressions.Regex.Escape(stamp) + "-(\\d+)");
             int maxN = 0;
             foreach (System.Text.RegularExpressions.Match m in rx.Matches(existing))
@@ -653,8 +651,7 @@ namespace BuzonWelleria
                 int v;
                 if (int.TryParse(m.Groups[1].Value, out v) && v > maxN) maxN = v;
             }
-            id = baseId + "-" + (maxN + 1).ToString("000");
-            return id;
+            return baseId + "-" + (maxN + 1).ToString("000");
         }
 
         private static string Trim(string s)
