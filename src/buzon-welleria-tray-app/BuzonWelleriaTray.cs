@@ -482,16 +482,16 @@ namespace BuzonWelleria
                 Process proc = new Process();
                 proc.StartInfo = psi;
                 proc.Start();
-                System.Threading.Tasks.Task<string> o = proc.StandardOutput.ReadToEndAsync();
-                System.Threading.Tasks.Task<string> e = proc.StandardError.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> readOut = proc.StandardOutput.ReadToEndAsync();
+                System.Threading.Tasks.Task<string> readErr = proc.StandardError.ReadToEndAsync();
                 bool done = proc.WaitForExit(timeoutMs);
                 if (!done)
                 {
                     r.TimedOut = true;
                     try { proc.Kill(); } catch { }
                 }
-                r.Out = done ? o.Result : "";
-                r.Err = done ? e.Result : "git no terminó en " + (timeoutMs / 1000) + " s.";
+                r.Out = done ? readOut.Result : "";
+                r.Err = done ? readErr.Result : "git no terminó en " + (timeoutMs / 1000) + " s.";
                 try { r.Code = proc.ExitCode; } catch { r.Code = -1; }
                 proc.Dispose();
             }
